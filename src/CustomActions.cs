@@ -33,7 +33,8 @@ captionDict.Add(p.Modules[0].FileName,FormatMT4Caption(p.MainWindowTitle));
 }
 			}
 			// Only data folders holding both origin.txt and an MQL4 subfolder are listed;
-			// origin.txt holds the terminal's install directory.
+			// origin.txt holds the terminal's install directory. With no Terminal folder none is listed.
+			if(CustomAction1.My.MyProject.Computer.FileSystem.DirectoryExists(appDir))
 			foreach(string terminalDir in CustomAction1.My.MyProject.Computer.FileSystem.GetDirectories(appDir))
 			{
 				string originpath = terminalDir + @"\origin.txt";

@@ -46,6 +46,10 @@ namespace CustomAction1.Tests
 		[Fact]
 		public void ResolveMT4PathListsFoldersHoldingOriginAndMQL4()
 		{
+			Session none = new Session();
+			Assert.Equal(ActionResult.Success, CustomActions.ResolveMT4Path(none));
+			Assert.Equal("COMBOBOX_1_PROP|", none["AI_COMBOBOX_DATA"]);
+
 			string a = DataFolder("A", @"C:\MT4 A", true);
 			string b = DataFolder("B", @"C:\MT4 B", true);
 			DataFolder("NoOrigin", null, true);
