@@ -48,9 +48,9 @@ captionDict.Add(p.Modules[0].FileName,FormatMT4Caption(p.MainWindowTitle));
 						{
 							string caption = kvp.Key;
 							// A folder is tagged as running when the running executable's full
-							// path contains its origin text, compared case-insensitively; the
-							// first match wins.
-							if(Strings.InStr(caption, originStr, CompareMethod.Text)>0)
+							// path contains its origin text followed by a separator, compared
+							// case-insensitively; the first match wins.
+							if(Strings.InStr(caption, originStr + System.IO.Path.DirectorySeparatorChar, CompareMethod.Text)>0)
 							{
 								descStr = " (" + kvp.Value + ")";
 								break;
@@ -160,7 +160,7 @@ captionDict.Add(p.Modules[0].FileName,FormatMT4Caption(p.MainWindowTitle));
 					foreach(KeyValuePair<string, string> kvp in captionDict)
 					{
 						string modulefilename = kvp.Key;
-						if(Strings.InStr(modulefilename, modFileName, CompareMethod.Text)>0)
+						if(Strings.InStr(modulefilename, modFileName + System.IO.Path.DirectorySeparatorChar, CompareMethod.Text)>0)
 						{
 							selectedmt4caption = kvp.Value;
 							mt4exepath = modulefilename;
