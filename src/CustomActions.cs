@@ -82,7 +82,7 @@ captionDict.Add(p.Modules[0].FileName,FormatMT4Caption(p.MainWindowTitle));
 				// Replace removes every "\MQL4" in the path, not just the trailing one, before
 				// locating origin.txt.
 				string inipath = ComboPath.Replace(@"\MQL4","") + @"\origin.txt";
-				actualComboPath = CustomAction1.My.MyProject.Computer.FileSystem.ReadAllText(inipath);
+				actualComboPath = CustomAction1.My.MyProject.Computer.FileSystem.ReadAllText(inipath).Trim();
 				// The terminal name is the last backslash-separated segment of the install
 				// directory, e.g. "D:\Apps\MT4 Demo" gives "MT4 Demo".
 				string strMT4name = actualComboPath.Trim().Split('\\')[actualComboPath.Trim().Split('\\').Length-1].Trim();
