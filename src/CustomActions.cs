@@ -171,7 +171,7 @@ captionDict.Add(p.Modules[0].FileName,FormatMT4Caption(p.MainWindowTitle));
 			}
 			session["MT4EXEPATH"] = mt4exepath;
 			// The running-terminal texts are set only when a running terminal matched the chosen
-			// folder; otherwise the three notice texts are cleared.
+			// folder; otherwise MT4INSTALLTXT and the three notice texts are cleared.
 			if(selectedmt4caption!="")
 			{
 				session["MT4INSTALLTXT"] = "Terminal is currently open: \r\n" + selectedmt4caption;
@@ -182,6 +182,7 @@ captionDict.Add(p.Modules[0].FileName,FormatMT4Caption(p.MainWindowTitle));
 			}
 			else
 			{
+				session["MT4INSTALLTXT"] = "";
 				session["TEXT_1_PROP_1"] = "";
 				session["TEXT_1_PROP_2"] = "";
 				session["TEXT_1_PROP_3"] = "";
