@@ -24,41 +24,43 @@ namespace CustomAction1
 				Process p = MTProcs[procInd];
 				if((p.MainWindowTitle.Trim()==""))
 				{
-// A running terminal with an empty window title gets a fixed label instead of a formatted caption.
-captionDict.Add(p.Modules[0].FileName,"MetaTrader + MetaEditor");
+					// A running terminal with an empty window title gets a fixed label instead of a formatted caption.
+					captionDict.Add(p.Modules[0].FileName,"MetaTrader + MetaEditor");
 				}
-else
-{
-captionDict.Add(p.Modules[0].FileName,FormatMT4Caption(p.MainWindowTitle));
-}
+				else
+				{
+					captionDict.Add(p.Modules[0].FileName,FormatMT4Caption(p.MainWindowTitle));
+				}
 			}
 			// Only data folders holding both origin.txt and an MQL4 subfolder are listed;
 			// origin.txt holds the terminal's install directory. With no Terminal folder none is listed.
 			if(CustomAction1.My.MyProject.Computer.FileSystem.DirectoryExists(appDir))
-			foreach(string terminalDir in CustomAction1.My.MyProject.Computer.FileSystem.GetDirectories(appDir))
 			{
-				string originpath = terminalDir + @"\origin.txt";
-				if(CustomAction1.My.MyProject.Computer.FileSystem.FileExists(originpath))
+				foreach(string terminalDir in CustomAction1.My.MyProject.Computer.FileSystem.GetDirectories(appDir))
 				{
-					if(CustomAction1.My.MyProject.Computer.FileSystem.DirectoryExists(terminalDir + @"\MQL4"))
+					string originpath = terminalDir + @"\origin.txt";
+					if(CustomAction1.My.MyProject.Computer.FileSystem.FileExists(originpath))
 					{
-						string originStr = CustomAction1.My.MyProject.Computer.FileSystem.ReadAllText(originpath).Trim();
-						string descStr = "";
-						foreach(KeyValuePair<string, string> kvp in captionDict)
+						if(CustomAction1.My.MyProject.Computer.FileSystem.DirectoryExists(terminalDir + @"\MQL4"))
 						{
-							string caption = kvp.Key;
-							// A folder is tagged as running when the running executable's full
-							// path contains its origin text followed by a separator, compared
-							// case-insensitively; the first match wins.
-							if(Strings.InStr(caption, originStr + System.IO.Path.DirectorySeparatorChar, CompareMethod.Text)>0)
+							string originStr = CustomAction1.My.MyProject.Computer.FileSystem.ReadAllText(originpath).Trim();
+							string descStr = "";
+							foreach(KeyValuePair<string, string> kvp in captionDict)
 							{
-								descStr = " (" + kvp.Value + ")";
-								break;
+								string caption = kvp.Key;
+								// A folder is tagged as running when the running executable's full
+								// path contains its origin text followed by a separator, compared
+								// case-insensitively; the first match wins.
+								if(Strings.InStr(caption, originStr + System.IO.Path.DirectorySeparatorChar, CompareMethod.Text)>0)
+								{
+									descStr = " (" + kvp.Value + ")";
+									break;
+								}
 							}
+							// Each entry is "value#label|", so a folder C:\X with origin D:\MT4 and a
+							// running terminal titled "123 - Demo" becomes "C:\X\MQL4#D:\MT4 (123 )|".
+							comboData = comboData + terminalDir + @"\MQL4" + "#" + originStr + descStr + "|";
 						}
-						// Each entry is "value#label|", so a folder C:\X with origin D:\MT4 and a
-						// running terminal titled "123 - Demo" becomes "C:\X\MQL4#D:\MT4 (123 )|".
-						comboData = comboData + terminalDir + @"\MQL4" + "#" + originStr + descStr + "|";
 					}
 				}
 			}
@@ -139,12 +141,12 @@ captionDict.Add(p.Modules[0].FileName,FormatMT4Caption(p.MainWindowTitle));
 				Process p = MTProcs[procInd];
 				if((p.MainWindowTitle.Trim()==""))
 				{
-captionDict.Add(p.Modules[0].FileName,"MetaTrader + MetaEditor");
+					captionDict.Add(p.Modules[0].FileName,"MetaTrader + MetaEditor");
 				}
-else
-{
-captionDict.Add(p.Modules[0].FileName,FormatMT4Caption(p.MainWindowTitle));
-}
+				else
+				{
+					captionDict.Add(p.Modules[0].FileName,FormatMT4Caption(p.MainWindowTitle));
+				}
 			}
 			string selectedmt4caption = "";
 			string mt4dir = session["COMBOBOX_1_PROP"].Replace(@"\MQL4","");
