@@ -19,10 +19,10 @@ namespace CustomAction1
 			Dictionary<string,string> captionDict = new Dictionary<string,string>();
 
 			Process[] MTProcs = Process.GetProcessesByName("terminal");
-			for(int procInd=0; procInd<MTProcs.Length; procInd=checked(procInd+1))
+			for(int procInd=0; procInd<MTProcs.Length; procInd++)
 			{
 				Process p = MTProcs[procInd];
-				if((p.MainWindowTitle.Trim()==""))
+				if(p.MainWindowTitle.Trim()=="")
 				{
 					// A running terminal with an empty window title gets a fixed label instead of a formatted caption.
 					captionDict.Add(p.Modules[0].FileName,"MetaTrader + MetaEditor");
@@ -136,10 +136,10 @@ namespace CustomAction1
 			Dictionary<string,string> captionDict = new Dictionary<string,string>();
 
 			Process[] MTProcs = Process.GetProcessesByName("terminal");
-			for(int procInd=0; procInd<MTProcs.Length; procInd=checked(procInd+1))
+			for(int procInd=0; procInd<MTProcs.Length; procInd++)
 			{
 				Process p = MTProcs[procInd];
-				if((p.MainWindowTitle.Trim()==""))
+				if(p.MainWindowTitle.Trim()=="")
 				{
 					captionDict.Add(p.Modules[0].FileName,"MetaTrader + MetaEditor");
 				}
