@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using Microsoft.Deployment.WindowsInstaller;
 using Microsoft.VisualBasic;
-using Microsoft.VisualBasic.CompilerServices;
 
 namespace CustomAction1
 {
@@ -90,13 +89,11 @@ namespace CustomAction1
 				string strMT4name = actualComboPath.Trim().Split('\\')[actualComboPath.Trim().Split('\\').Length-1].Trim();
 				session["MT4NAME"] = strMT4name;
 			}
-			catch(Exception eX)
+			catch(Exception)
 			{
-				ProjectData.SetProjectError(eX);
 				// Any failure reading origin.txt falls back to the default name, and the icon
 				// checks then run against an empty install path.
 				session["MT4NAME"] = "MetaTrader4";
-				ProjectData.ClearProjectError();
 			}
 			// Icon preference is terminal.ico, then terminal.exe, then terminal64.exe, then a
 			// system shell icon.
@@ -119,11 +116,9 @@ namespace CustomAction1
 					session["MT4ICON"] = @"%SystemRoot%\System32\SHELL32.dll,-13";
 				}
 			}
-			catch(Exception eX)
+			catch(Exception)
 			{
-				ProjectData.SetProjectError(eX);
 				session["MT4ICON"] = @"%SystemRoot%\System32\SHELL32.dll,-13";
-				ProjectData.ClearProjectError();
 			}
 			return ActionResult.Success;
 		}
@@ -217,11 +212,9 @@ namespace CustomAction1
 				// without a hyphen is returned whole.
 				result = cap.Split('-')[0];
 			}
-			catch(Exception eX)
+			catch(Exception)
 			{
-				ProjectData.SetProjectError(eX);
 				result = cap;
-				ProjectData.ClearProjectError();
 			}
 			return result;
 		}
