@@ -46,11 +46,11 @@ namespace CustomAction1
 							string descStr = "";
 							foreach(KeyValuePair<string, string> kvp in captionDict)
 							{
-								string caption = kvp.Key;
+								string modulefilename = kvp.Key;
 								// A folder is tagged as running when the running executable's full
 								// path contains its origin text followed by a separator, compared
 								// case-insensitively; the first match wins.
-								if(Strings.InStr(caption, originStr + System.IO.Path.DirectorySeparatorChar, CompareMethod.Text)>0)
+								if(Strings.InStr(modulefilename, originStr + System.IO.Path.DirectorySeparatorChar, CompareMethod.Text)>0)
 								{
 									descStr = " (" + kvp.Value + ")";
 									break;
@@ -145,19 +145,19 @@ namespace CustomAction1
 			}
 			string selectedmt4caption = "";
 			string mt4dir = session["COMBOBOX_1_PROP"].Replace(@"\MQL4","");
-			string origindir = mt4dir + @"\origin.txt";
-			if(CustomAction1.My.MyProject.Computer.FileSystem.FileExists(origindir))
+			string originpath = mt4dir + @"\origin.txt";
+			if(CustomAction1.My.MyProject.Computer.FileSystem.FileExists(originpath))
 			{
 				if(CustomAction1.My.MyProject.Computer.FileSystem.DirectoryExists(mt4dir + @"\MQL4"))
 				{
-					string modFileName = CustomAction1.My.MyProject.Computer.FileSystem.ReadAllText(origindir).Trim();
+					string originStr = CustomAction1.My.MyProject.Computer.FileSystem.ReadAllText(originpath).Trim();
 					// Defaults to terminal.exe under the install directory; a matching running
 					// process replaces it with that process's actual executable path.
-					mt4exepath = modFileName + @"\terminal.exe";
+					mt4exepath = originStr + @"\terminal.exe";
 					foreach(KeyValuePair<string, string> kvp in captionDict)
 					{
 						string modulefilename = kvp.Key;
-						if(Strings.InStr(modulefilename, modFileName + System.IO.Path.DirectorySeparatorChar, CompareMethod.Text)>0)
+						if(Strings.InStr(modulefilename, originStr + System.IO.Path.DirectorySeparatorChar, CompareMethod.Text)>0)
 						{
 							selectedmt4caption = kvp.Value;
 							mt4exepath = modulefilename;
