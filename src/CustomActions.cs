@@ -32,7 +32,8 @@ namespace CustomAction1
 				}
 			}
 			// Only data folders holding both origin.txt and an MQL4 subfolder are listed;
-			// origin.txt holds the terminal's install directory. With no Terminal folder none is listed.
+			// origin.txt holds the terminal's install directory.
+			// With no Terminal folder none is listed.
 			if(CustomAction1.My.MyProject.Computer.FileSystem.DirectoryExists(appDir))
 			{
 				foreach(string terminalDir in CustomAction1.My.MyProject.Computer.FileSystem.GetDirectories(appDir))
@@ -48,8 +49,9 @@ namespace CustomAction1
 							{
 								string modulefilename = kvp.Key;
 								// A folder is tagged as running when the running executable's full
-								// path contains its origin text followed by a separator, compared
-								// case-insensitively; the first match wins.
+								// path contains its origin text, compared case-insensitively; the
+								// first match wins.
+								// In that path the origin text must be followed by a separator.
 								if(Strings.InStr(modulefilename, originStr + System.IO.Path.DirectorySeparatorChar, CompareMethod.Text)>0)
 								{
 									descStr = " (" + kvp.Value + ")";
