@@ -170,7 +170,8 @@ namespace CustomAction1
 			}
 			session["MT4EXEPATH"] = mt4exepath;
 			// The running-terminal texts are set only when a running terminal matched the chosen
-			// folder; otherwise MT4INSTALLTXT and the three notice texts are cleared.
+			// folder; otherwise the three notice texts are cleared.
+			// So is MT4INSTALLTXT.
 			if(selectedmt4caption!="")
 			{
 				session["MT4INSTALLTXT"] = "Terminal is currently open: \r\n" + selectedmt4caption;
